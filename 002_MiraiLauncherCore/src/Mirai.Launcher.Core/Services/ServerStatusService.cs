@@ -6,6 +6,8 @@ using System.Text.Json;
 
 namespace Mirai.Launcher.Core.Services;
 
+public sealed record ServerStatusResult(bool Online, long LatencyMs, int PlayersOnline, int MaxPlayers, string Version, string Description, string? Error);
+
 public sealed class ServerStatusService
 {
     public async Task<ServerStatusResult> QueryAsync(
