@@ -51,7 +51,7 @@ public class ServerStatusTests
         {
             using var client = await listener.AcceptTcpClientAsync();
             var stream = client.GetStream();
-            await stream.ReadAsync(new byte[256]);
+            _ = await stream.ReadAsync(new byte[256]); // the handshake and the status request, whatever has arrived
             await stream.WriteAsync((byte[])[(byte)body.Length, .. body]);
             await Task.Delay(200);
         });

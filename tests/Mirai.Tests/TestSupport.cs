@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 
 namespace Mirai.Tests;
 
@@ -12,6 +13,8 @@ static class TestSupport
         Directory.CreateDirectory(path);
         return path;
     }
+
+    public static string Sha256(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
 
     public static int FreePort()
     {
@@ -62,7 +65,9 @@ static class TestSupport
         return (process.ExitCode, await output, await error);
     }
 
-    public static Dictionary<string, string> ReadTree(string root) =>
+    /// <summary>Every file under root by relative path, with its text; files under the folder named skip are left out.</summary>
+    public static Dictionary<string, string> ReadTree(string root, string? skip = null) =>
         Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories)
+            .Where(f => skip is null || !Path.GetRelativePath(root, f).StartsWith(skip + Path.DirectorySeparatorChar))
             .ToDictionary(f => Path.GetRelativePath(root, f), File.ReadAllText);
 }

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.IO.Compression;
-using System.Security.Cryptography;
 using Mirai.Launcher.Core.Services;
 
 namespace Mirai.Tests;
@@ -18,8 +17,6 @@ public class UpdaterTests
             }
         return memory.ToArray();
     }
-
-    static string Sha256(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
 
     [Fact]
     public async Task Updater_applies_a_served_package_and_restarts_the_launcher()
@@ -41,7 +38,7 @@ public class UpdaterTests
         using var launcher = Process.Start("sleep", "1");
         using var server = TestSupport.Serve(new Dictionary<string, byte[]> { ["update.zip"] = bytes }, out var baseUrl);
 
-        var run = await TestSupport.RunProgramAsync("MiraiUpdater", "--url", baseUrl + "update.zip", "--sha256", Sha256(bytes),
+        var run = await TestSupport.RunProgramAsync("MiraiUpdater", "--url", baseUrl + "update.zip", "--sha256", TestSupport.Sha256(bytes),
             "--target", target, "--wait-pid", launcher.Id.ToString(), "--restart", "restart.sh");
 
         Assert.True(run.ExitCode == 0, run.Error);
@@ -68,13 +65,13 @@ public class UpdaterTests
         Assert.Equal(1, wrongHash.ExitCode);
         Assert.Contains("SHA-256 mismatch", wrongHash.Error);
 
-        var missing = await TestSupport.RunProgramAsync("MiraiUpdater", "--url", baseUrl + "missing.zip", "--sha256", Sha256(bytes), "--target", target);
+        var missing = await TestSupport.RunProgramAsync("MiraiUpdater", "--url", baseUrl + "missing.zip", "--sha256", TestSupport.Sha256(bytes), "--target", target);
         Assert.Equal(1, missing.ExitCode);
         Assert.Contains("404", missing.Error);
 
         Assert.Equal(new Dictionary<string, string> { ["Launcher.dll"] = "old launcher" }, TestSupport.ReadTree(target));
 
-        var usage = await TestSupport.RunProgramAsync("MiraiUpdater", "--sha256", Sha256(bytes), "--target", target);
+        var usage = await TestSupport.RunProgramAsync("MiraiUpdater", "--sha256", TestSupport.Sha256(bytes), "--target", target);
         Assert.Equal(2, usage.ExitCode);
         Assert.StartsWith("Usage: MiraiUpdater --url <zip> --sha256 <hash>", usage.Error);
     }
