@@ -12,18 +12,10 @@ public class PatchServiceTests
         public void Report(PatchProgress value) => Reports.Add(value);
     }
 
-    static PatchFile File(string baseUrl, string category, string path, string text)
+    static PatchFile ManifestFile(string baseUrl, string category, string path, string text)
     {
         var bytes = Encoding.UTF8.GetBytes(text);
         return new() { Category = category, Path = path, Size = bytes.Length, Sha256 = TestSupport.Sha256(bytes), Url = baseUrl + category + "/" + path };
-    }
-
-    static string Write(string gameRoot, string relative, string text)
-    {
-        var path = Path.Combine(gameRoot, relative);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        System.IO.File.WriteAllText(path, text);
-        return path;
     }
 
     [Fact]
@@ -39,16 +31,16 @@ public class PatchServiceTests
         {
             Files =
             [
-                File(baseUrl, "config", "pixelmon/main.toml", "spawn = true"),
-                File(baseUrl, "mods", "pixelmon.jar", "pixelmon v2"),
-                File(baseUrl, "mods", "kept.jar", "kept"),
+                ManifestFile(baseUrl, "config", "pixelmon/main.toml", "spawn = true"),
+                ManifestFile(baseUrl, "mods", "pixelmon.jar", "pixelmon v2"),
+                ManifestFile(baseUrl, "mods", "kept.jar", "kept"),
             ],
             DeletedFiles = [new() { Category = "mods", Path = "removed.jar" }],
         };
         var gameRoot = TestSupport.TempDir();
-        Write(gameRoot, "mods/pixelmon.jar", "pixelmon v1");
-        Write(gameRoot, "mods/kept.jar", "kept");
-        Write(gameRoot, "mods/removed.jar", "removed");
+        TestSupport.WriteFile(gameRoot, "mods/pixelmon.jar", "pixelmon v1");
+        TestSupport.WriteFile(gameRoot, "mods/kept.jar", "kept");
+        TestSupport.WriteFile(gameRoot, "mods/removed.jar", "removed");
         var service = new PatchService(new HttpClient());
         var progress = new Recorder();
 
@@ -78,13 +70,13 @@ public class PatchServiceTests
         };
         using var server = TestSupport.Serve(served, out var baseUrl);
         var gameRoot = TestSupport.TempDir();
-        Write(gameRoot, "config/a.toml", "old a");
-        Write(gameRoot, "mods/removed.jar", "removed");
+        TestSupport.WriteFile(gameRoot, "config/a.toml", "old a");
+        TestSupport.WriteFile(gameRoot, "mods/removed.jar", "removed");
         if (fault == "replace fails") Directory.CreateDirectory(Path.Combine(gameRoot, "mods", "b.jar"));
         var before = TestSupport.ReadTree(gameRoot);
 
         var error = await Assert.ThrowsAnyAsync<Exception>(() => new PatchService(new HttpClient()).ApplyAsync(
-            [File(baseUrl, "config", "a.toml", "new a"), File(baseUrl, "mods", "b.jar", "new b")],
+            [ManifestFile(baseUrl, "config", "a.toml", "new a"), ManifestFile(baseUrl, "mods", "b.jar", "new b")],
             [new PatchDelete { Category = "mods", Path = "removed.jar" }], gameRoot));
 
         Assert.Contains(message, error.Message);

@@ -14,6 +14,14 @@ static class TestSupport
         return path;
     }
 
+    /// <summary>Writes text to root/relative, creating its folders.</summary>
+    public static void WriteFile(string root, string relative, string text)
+    {
+        var path = Path.Combine(root, relative);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, text);
+    }
+
     public static string Sha256(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
 
     public static int FreePort()

@@ -22,12 +22,10 @@ public class UpdaterTests
     public async Task Updater_applies_a_served_package_and_restarts_the_launcher()
     {
         var source = TestSupport.TempDir();
-        File.WriteAllText(Path.Combine(source, "Launcher.dll"), "new launcher");
-        Directory.CreateDirectory(Path.Combine(source, "data"));
-        File.WriteAllText(Path.Combine(source, "data", "pack.txt"), "pack v2");
-        var restart = Path.Combine(source, "restart.sh");
-        File.WriteAllText(restart, "#!/bin/sh\necho started > restarted.txt\n");
-        File.SetUnixFileMode(restart, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        TestSupport.WriteFile(source, "Launcher.dll", "new launcher");
+        TestSupport.WriteFile(source, "data/pack.txt", "pack v2");
+        TestSupport.WriteFile(source, "restart.sh", "#!/bin/sh\necho started > restarted.txt\n");
+        File.SetUnixFileMode(Path.Combine(source, "restart.sh"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         var package = Path.Combine(TestSupport.TempDir(), "update.zip");
         ZipFile.CreateFromDirectory(source, package);
         var bytes = File.ReadAllBytes(package);
@@ -81,18 +79,16 @@ public class UpdaterTests
     {
         var target = TestSupport.TempDir();
         var transaction = Path.Combine(target, ".mirai-updater", "transactions", "20260101000000000");
-        Directory.CreateDirectory(Path.Combine(transaction, "backup", "bin"));
-        File.WriteAllText(Path.Combine(transaction, "backup", "bin", "Launcher.dll"), "old launcher");
-        File.WriteAllText(Path.Combine(transaction, "journal.json"), """
+        TestSupport.WriteFile(transaction, "backup/bin/Launcher.dll", "old launcher");
+        TestSupport.WriteFile(transaction, "journal.json", """
             {"State":"Prepared","Entries":[
               {"RelativePath":"bin/Launcher.dll","Existed":true},
               {"RelativePath":"bin/New.dll","Existed":false},
               {"RelativePath":"bin/NotYetMoved.dll","Existed":false}]}
             """);
-        Directory.CreateDirectory(Path.Combine(target, "bin"));
-        File.WriteAllText(Path.Combine(target, "bin", "Launcher.dll"), "new launcher");
-        File.WriteAllText(Path.Combine(target, "bin", "New.dll"), "new file");
-        File.WriteAllText(Path.Combine(target, "user.cfg"), "kept");
+        TestSupport.WriteFile(target, "bin/Launcher.dll", "new launcher");
+        TestSupport.WriteFile(target, "bin/New.dll", "new file");
+        TestSupport.WriteFile(target, "user.cfg", "kept");
 
         new LauncherUpdateTransactionService().RecoverIncomplete(target);
 

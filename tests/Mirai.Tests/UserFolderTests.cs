@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using Mirai.Launcher.Core.Models;
 using Mirai.Launcher.Core.Services;
 
@@ -65,9 +64,9 @@ public class UserFolderTests
         LauncherLogService.Error("Sync failed.", new InvalidOperationException("disk full"));
 
         var lines = File.ReadAllLines(Path.Combine(home, ".local", "share", "MiraiLauncher", "logs", "launcher.log"));
-        Assert.Matches(@"^\[(.+)\] \[INFO\] Launcher started\.$", lines[0]);
-        Assert.Matches(@"^\[(.+)\] \[ERROR\] Sync failed\. \| InvalidOperationException: disk full$", lines[1]);
-        Assert.True(DateTimeOffset.TryParse(Regex.Match(lines[0], @"^\[(.+?)\]").Groups[1].Value, out _));
+        Assert.Matches(@"^\[.+\] \[INFO\] Launcher started\.$", lines[0]);
+        Assert.Matches(@"^\[.+\] \[ERROR\] Sync failed\. \| InvalidOperationException: disk full$", lines[1]);
+        Assert.True(DateTimeOffset.TryParse(lines[0][1..lines[0].IndexOf(']')], out _));
     }
 
     [Fact]
@@ -92,17 +91,14 @@ public class UserFolderTests
     {
         var game = Path.Combine(home, "game");
         var runtime = Path.Combine(home, "runtime");
-        foreach (var folder in new[] { "mods", "logs", "crash-reports", ".mirai/logs" }) Directory.CreateDirectory(Path.Combine(game, folder));
-        File.WriteAllText(Path.Combine(game, "mods", "pixelmon.jar"), "jar");
-        File.WriteAllText(Path.Combine(game, "logs", "latest.log"), "game log");
+        TestSupport.WriteFile(game, "mods/pixelmon.jar", "jar");
+        TestSupport.WriteFile(game, "logs/latest.log", "game log");
         for (var i = 1; i <= 4; i++)
         {
-            var report = Path.Combine(game, "crash-reports", $"crash-{i}.txt");
-            File.WriteAllText(report, "crash " + i);
-            File.SetLastWriteTimeUtc(report, new DateTime(2026, 12, i, 0, 0, 0, DateTimeKind.Utc));
+            TestSupport.WriteFile(game, $"crash-reports/crash-{i}.txt", "crash " + i);
+            File.SetLastWriteTimeUtc(Path.Combine(game, "crash-reports", $"crash-{i}.txt"), new DateTime(2026, 12, i, 0, 0, 0, DateTimeKind.Utc));
         }
-        Directory.CreateDirectory(Path.Combine(runtime, ".mirai"));
-        File.WriteAllText(Path.Combine(runtime, ".mirai", "runtime-ready.json"), "{}");
+        TestSupport.WriteFile(runtime, ".mirai/runtime-ready.json", "{}");
         LauncherLogService.Info("launcher log line");
         var settings = new LauncherSettings { GameRoot = game, RuntimeRoot = runtime, LaunchCommand = "java-secret", LaunchArguments = "--accessToken token-secret" };
 
