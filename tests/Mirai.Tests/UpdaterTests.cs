@@ -6,13 +6,16 @@ namespace Mirai.Tests;
 
 public class UpdaterTests
 {
+    /// <summary>A zip of the given text files, each with the Unix mode rwxr-xr-x.</summary>
     static byte[] Zip(params (string Name, string Text)[] entries)
     {
         using var memory = new MemoryStream();
         using (var archive = new ZipArchive(memory, ZipArchiveMode.Create))
             foreach (var (name, text) in entries)
             {
-                using var writer = new StreamWriter(archive.CreateEntry(name).Open());
+                var entry = archive.CreateEntry(name);
+                entry.ExternalAttributes = 0b111_101_101 << 16;
+                using var writer = new StreamWriter(entry.Open());
                 writer.Write(text);
             }
         return memory.ToArray();
@@ -21,14 +24,7 @@ public class UpdaterTests
     [Fact]
     public async Task Updater_applies_a_served_package_and_restarts_the_launcher()
     {
-        var source = TestSupport.TempDir();
-        TestSupport.WriteFile(source, "Launcher.dll", "new launcher");
-        TestSupport.WriteFile(source, "data/pack.txt", "pack v2");
-        TestSupport.WriteFile(source, "restart.sh", "#!/bin/sh\necho started > restarted.txt\n");
-        File.SetUnixFileMode(Path.Combine(source, "restart.sh"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        var package = Path.Combine(TestSupport.TempDir(), "update.zip");
-        ZipFile.CreateFromDirectory(source, package);
-        var bytes = File.ReadAllBytes(package);
+        var bytes = Zip(("Launcher.dll", "new launcher"), ("data/pack.txt", "pack v2"), ("restart.sh", "#!/bin/sh\necho started > restarted.txt\n"));
 
         var target = TestSupport.TempDir();
         File.WriteAllText(Path.Combine(target, "Launcher.dll"), "old launcher");
