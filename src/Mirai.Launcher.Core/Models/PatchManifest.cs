@@ -1,8 +1,10 @@
+using Mirai.Launcher.Core.Services;
+
 namespace Mirai.Launcher.Core.Models;
 
 public sealed class PatchManifest
 {
-    public int Version { get; set; } = 3;
+    public int Version { get; set; } = ManifestSecurityValidator.SupportedManifestVersion;
     public string GeneratedAt { get; set; } = "";
     public string GameVersion { get; set; } = "";
     public string LauncherVersion { get; set; } = "";
